@@ -428,7 +428,7 @@ internal static class Charm
 
     // -------- the struggle: arrow keys, in a fixed order --------
 
-    static readonly string[] Arrow = { "^", ">", "v", "<" };
+    internal static readonly string[] Arrow = { "^", ">", "v", "<" };
     static int[] run = new int[0];      // directions (0 up,1 right,2 down,3 left), in order
     static int at;                      // how many are in
     static int lastDir = -1;
