@@ -165,7 +165,8 @@ public class MachineAI : MonoBehaviour
                 continue;
             if (info.mode == Charm.Mode.Carry && info.other)
             {
-                if (!info.carrying && Flat(p.transform.position, info.other.transform.position) < 1.4f)
+                // A player who broke free is not picked up again while their cooldown lasts.
+                if (!info.carrying && !Immune(info.other) && Flat(p.transform.position, info.other.transform.position) < 1.4f)
                 {
                     Send("SM_PickUpRPC", RpcTarget.All, Id(p), Id(info.other));
                     continue;

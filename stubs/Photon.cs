@@ -12,6 +12,12 @@ public enum RpcTarget { All, Others, MasterClient, AllBuffered, OthersBuffered, 
 [AttributeUsage(AttributeTargets.Method)]
 public class PunRPC : Attribute { }
 
+public static class PhotonNetwork
+{
+    // Whether this client is the host; a setting for the tests. A call sent to the master client runs as the host.
+    public static bool IsMasterClient = true;
+}
+
 public class PhotonView : MonoBehaviour
 {
     static int next;
@@ -31,7 +37,12 @@ public class PhotonView : MonoBehaviour
         foreach (var mb in rpcTargets.Where(m => m).ToArray())
             foreach (var mi in mb.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                 if (mi.Name == methodName && mi.IsDefined(typeof(PunRPC), true) && mi.GetParameters().Length == parameters.Length)
-                { mi.Invoke(mb, parameters); calls++; }
+                {
+                    bool was = PhotonNetwork.IsMasterClient;
+                    if (target == RpcTarget.MasterClient) PhotonNetwork.IsMasterClient = true;
+                    try { mi.Invoke(mb, parameters); } finally { PhotonNetwork.IsMasterClient = was; }
+                    calls++;
+                }
         if (calls == 0)
             throw new MissingMethodException($"PhotonView {viewId} ('{name}'): no [PunRPC] method {methodName} taking {parameters.Length} argument(s) on its MonoBehaviours.");
     }

@@ -212,10 +212,10 @@ public class ItemGun : MonoBehaviour { public GameObject muzzleFlashPrefab, bull
 
 public static class SemiFunc
 {
-    // Settings for the start and the tests: single player by default; MasterClient counts only in multiplayer.
-    public static bool Multiplayer, MasterClient = true;
+    // A setting for the start and the tests: single player by default.
+    public static bool Multiplayer;
     public static bool IsMultiplayer() => Multiplayer;
-    public static bool IsMasterClientOrSingleplayer() => !Multiplayer || MasterClient;
+    public static bool IsMasterClientOrSingleplayer() => !Multiplayer || Photon.Pun.PhotonNetwork.IsMasterClient;
     public static bool RunIsLevel() => LevelGenerator.Instance;
     // Readies a freshly spawned enemy: onto the navmesh under its EnemyParent, its body moved along.
     public static bool EnemySpawn(Enemy enemy)
