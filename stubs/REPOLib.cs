@@ -23,7 +23,6 @@ namespace REPOLib.Modules
     {
         static readonly List<EnemySetup> registered = new();
         static bool patched;
-        public static IReadOnlyList<EnemySetup> RegisteredEnemies => registered; // for the tests
 
         public static void RegisterEnemy(EnemyContent content)
         {

@@ -110,6 +110,7 @@ public class JobTests
         Assert.True(Host.Flat(head.position, m.Mouth) > 0.5f);
         Assert.True(Host.Lid(m) > 60f);
         Assert.True(Host.Until(() => !m.Busy, 2f));
+        Assert.Contains(m.model.GetComponentsInChildren<AudioSource>(), a => a.name.Contains("machine_close") && a.isPlaying);
         Engine.Run(1f);
         Assert.Equal(0f, Host.Lid(m));
     }
