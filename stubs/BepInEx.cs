@@ -118,7 +118,6 @@ namespace BepInEx.Logging
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
         public void LogDebug(object data) => Log("Debug", data);
-        public void LogMessage(object data) => Log("Message", data);
     }
     public static class Logger { public static ManualLogSource CreateLogSource(string sourceName) => new(sourceName); }
 }

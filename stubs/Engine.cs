@@ -109,7 +109,6 @@ namespace UnityEngine
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) { this.name = name; transform = (Transform)Raw(typeof(Transform)); Engine.objects.Add(this); }
         internal Component Raw(Type t) { var c = (Component)Activator.CreateInstance(t, true); c.go = this; comps.Add(c); return c; }
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && (!transform.parent || transform.parent.go.activeInHierarchy);
         public void SetActive(bool v)
         {
@@ -168,7 +167,6 @@ namespace UnityEngine
             var l = Quaternion.Inverse(lr) * ((p ? p.InverseTransformPoint(w) : w) - lp);
             return new Vector3(l.x / ls.x, l.y / ls.y, l.z / ls.z);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public bool IsChildOf(Transform t) { for (var x = this; x; x = x.p) if (x == t) return true; return false; }
         public void SetParent(Transform np) => SetParent(np, true);
         public void SetParent(Transform np, bool worldPositionStays)
@@ -187,7 +185,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 0.02f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; internal set; }
     }
 
@@ -208,7 +205,6 @@ namespace UnityEngine
         public static IReadOnlyList<string> Shown { get; private set; } = new List<string>();
         public static Color color { get; set; } = Color.white;
         public static void Label(Rect r, string text) => drawing?.Add(text);
-        public static void Box(Rect r, string text) => drawing?.Add(text);
         internal static void Begin() => drawing = new List<string>();
         internal static void End() { Shown = drawing; drawing = null; }
     }
@@ -436,7 +432,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> calls = new();
         public void AddListener(UnityAction a) => calls.Add(a);
-        public void RemoveListener(UnityAction a) => calls.Remove(a);
         public void Invoke() { foreach (var c in calls.ToArray()) c(); }
     }
 }

@@ -33,7 +33,6 @@ public struct Vector3
     public Vector3 normalized => Normalize(this);
     public void Normalize() => this = Normalize(this);
     public static Vector3 Normalize(Vector3 v) { float m = v.magnitude; return m > 1e-5f ? v / m : zero; }
-    public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
     public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
     public static Vector3 Min(Vector3 a, Vector3 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
@@ -100,11 +99,6 @@ public struct Quaternion
     {
         float n = q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w;
         return n > 0 ? new(-q.x / n, -q.y / n, -q.z / n, q.w / n) : identity;
-    }
-    public static float Angle(Quaternion a, Quaternion b)
-    {
-        float d = MathF.Min(MathF.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w), 1);
-        return d > 0.999999f ? 0 : MathF.Acos(d) * 2 * Mathf.Rad2Deg;
     }
     public static Quaternion operator *(Quaternion a, Quaternion b) => new(
         a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
@@ -173,13 +167,11 @@ public static class Mathf
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static int RoundToInt(float f) => (int)MathF.Round(f);
     public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
-    public static int FloorToInt(float f) => (int)MathF.Floor(f);
 }
 
 public static class Random
 {
     static System.Random rng = new();
-    public static void InitState(int seed) => rng = new(seed); // for the tests: repeatable draws
     public static float Range(float min, float max) => min + (float)(rng.Next() / (double)(int.MaxValue - 1)) * (max - min);
     public static int Range(int min, int max) => min < max ? rng.Next(min, max) : min;
 }
@@ -194,18 +186,6 @@ public class AnimationCurve
 {
     public Keyframe[] keys;
     public AnimationCurve(params Keyframe[] keys) => this.keys = keys ?? new Keyframe[0];
-    public float Evaluate(float t)
-    {
-        if (keys.Length == 0) return 0;
-        if (t <= keys[0].time) return keys[0].value;
-        for (int i = 1; i < keys.Length; i++)
-            if (t <= keys[i].time)
-            {
-                Keyframe a = keys[i - 1], b = keys[i];
-                return b.time > a.time ? a.value + (b.value - a.value) * (t - a.time) / (b.time - a.time) : b.value;
-            }
-        return keys[^1].value;
-    }
 }
 
 public struct GradientColorKey

@@ -147,9 +147,7 @@ namespace UnityEngine
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public void EnableKeyword(string k) => keys.Add(k); public void DisableKeyword(string k) => keys.Remove(k);
-        public bool IsKeywordEnabled(string k) => keys.Contains(k);
         public void SetOverrideTag(string tag, string value) => tags[tag] = value;
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => tags.TryGetValue(tag, out var v) ? v : defaultValue;
     }
     public class Texture : Object
     {
@@ -185,7 +183,6 @@ namespace UnityEngine
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
             => new() { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
         public bool SetData(float[] d, int offsetSamples) => Copy(d, 0, data, offsetSamples * channels);
-        public bool GetData(float[] d, int offsetSamples) => Copy(data, offsetSamples * channels, d, 0);
         static bool Copy(float[] a, int i, float[] b, int j) { int n = Math.Min(a.Length - i, b.Length - j); if (i < 0 || j < 0 || n < 0) return false; Array.Copy(a, i, b, j, n); return true; }
     }
     public class AudioSource : Behaviour
