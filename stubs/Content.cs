@@ -69,7 +69,10 @@ public static class Content
         controller.AddComponent<EnemyHealth>().health = health;
         enemy.CenterTransform = Child(controller, "Center", 1f).transform;
         body = Child(enable, "Rigidbody", 0.9f);
-        body.AddComponent<Rigidbody>().mass = 10f;
+        // Damped, so a body that nothing pushes comes to rest as the game's do.
+        var rb = body.AddComponent<Rigidbody>();
+        rb.mass = 10f;
+        rb.linearDamping = 6f;
         var erb = body.AddComponent<EnemyRigidbody>();
         erb.followTarget = Child(controller, "Follow", 0.9f).transform;
         var touch = Child(body, "Player Collision");

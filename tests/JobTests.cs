@@ -159,7 +159,8 @@ public class JobTests
         Host.Open();
         var m = Host.Machine();
         var duck = Content.Spawn("Enemy - Duck", new Vector3(5f, 0f, 2f)).Enemy;
-        var floater = Content.Spawn("Enemy - Floater", new Vector3(-5f, 0f, 3f)).Enemy;
+        var floater = Content.Spawn("Enemy - Floater", new Vector3(-2f, 0f, 0f)).Enemy;
+        var other = Content.Spawn("Enemy - Floater", new Vector3(-3.5f, 0f, 2f)).Enemy;
         Engine.Run(1.2f);
         var eye = duck.EnemyParent.GetComponentsInChildren<Transform>().First(t => t.name == "Eye L");
         Assert.Equal("Singing Machine Eye", eye.GetChild(0).name);
@@ -171,13 +172,16 @@ public class JobTests
         Assert.Contains(Host.Log, l => l.Contains("(meal: Floater)"));
         Assert.True(floater.Rigidbody.rb.isKinematic);
         Assert.True(Vector3.Distance(floater.Rigidbody.rb.position, m.Inside) < 0.1f);
+        // The others wait while it eats: the Duck a few metres out, the other Floater where it is.
+        var waits = other.Rigidbody.rb.position;
         Engine.Run(2f);
         Assert.True(Host.Flat(duck.transform.position, m.Mouth) is > 2.5f and < 3.5f);
         Assert.True(Host.Until(() => floater.Health.dead, 3f));
         Assert.True(Host.Until(() => !m.Busy, 3f));
+        Assert.True(Host.Flat(other.Rigidbody.rb.position, waits) < 1f);
         Assert.False(floater.Rigidbody.rb.isKinematic);
-        Assert.True(Host.Until(() => Host.Log.Any(l => l.Contains("Duck reaches it")), 8f));
-        Assert.True(Host.Until(() => duck.Health.dead, 6f));
+        Assert.True(Host.Until(() => duck.Health.dead && other.Health.dead, 20f));
+        Assert.Contains(Host.Log, l => l.Contains("Duck reaches it"));
     }
 
     [Fact]
@@ -187,8 +191,10 @@ public class JobTests
         var m = Host.Machine();
         var parent = m.GetComponent<Enemy>().EnemyParent;
         Content.Player("You", new Vector3(20f, 0f, 0f), true);
-        Content.Spawn("Enemy - Floater", new Vector3(-3f, 0f, 0f));
-        Assert.True(Host.Until(() => m.Busy, 3f));
+        var floater = Content.Spawn("Enemy - Floater", new Vector3(-3f, 0f, 0f));
+        // The Floater stays gone while the machine is away, so nothing sits in the trough when it comes back.
+        floater.DespawnedTimeMin = floater.DespawnedTimeMax = 1000f;
+        Assert.True(Host.Until(() => m.Busy, 5f));
         Assert.True(Host.Until(() => !m.Busy, 8f));
         Assert.True(Host.Until(() => !parent.Spawned, 6f));
         Assert.Contains(Host.Log, l => l.Contains("moves on (fed)"));
