@@ -51,7 +51,7 @@ public static class Content
     }
 
     // An enemy as the game builds one: the parent, the controller with its states, and the body it steers.
-    static Enemy Enemy(string name, int health, out GameObject body, out GameObject enable)
+    static Enemy Enemy(string name, int health, out GameObject body)
     {
         var root = Child(store, "Enemy - " + name);
         var parent = root.AddComponent<EnemyParent>();
@@ -59,7 +59,7 @@ public static class Content
         parent.difficulty = EnemyParent.Difficulty.Difficulty2;
         parent.SpawnedTimeMin = parent.SpawnedTimeMax = 300f;
         parent.DespawnedTimeMin = parent.DespawnedTimeMax = 30f;
-        enable = Child(root, "Enable");
+        var enable = Child(root, "Enable");
         enable.SetActive(false);
         var controller = Child(enable, name);
         var enemy = controller.AddComponent<Enemy>();
@@ -95,7 +95,7 @@ public static class Content
 
     static GameObject Robe()
     {
-        var robe = Enemy("Robe", 200, out var body, out _);
+        var robe = Enemy("Robe", 200, out var body);
         var controller = robe.gameObject;
         controller.AddComponent<NavMeshAgent>();
         controller.AddComponent<EnemyNavMeshAgent>();
@@ -108,7 +108,7 @@ public static class Content
 
     static GameObject Monster(string name, bool eyes, bool nav)
     {
-        var m = Enemy(name, 100, out var body, out _);
+        var m = Enemy(name, 100, out var body);
         if (nav) { m.gameObject.AddComponent<NavMeshAgent>().speed = 2f; m.gameObject.AddComponent<EnemyNavMeshAgent>(); }
         if (eyes)
             foreach (var side in new[] { "Eye L", "Eye R" })

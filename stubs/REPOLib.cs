@@ -36,7 +36,7 @@ namespace REPOLib.Modules
             }
             if (EnemyDirector.instance) AddTo(EnemyDirector.instance);
             var parent = Parent(setup);
-            Debug.Log($"[Info   :   REPOLib] Registered enemy \"{(parent ? parent.enemyName : setup.name)}\"");
+            BepInEx.Logging.Logger.CreateLogSource("  REPOLib").LogInfo($"Registered enemy \"{(parent ? parent.enemyName : setup.name)}\"");
         }
 
         static EnemyParent Parent(EnemySetup s) => s.spawnObjects.Select(r => r?.Prefab ? r.Prefab.GetComponent<EnemyParent>() : null).FirstOrDefault(p => p);
