@@ -216,10 +216,11 @@ internal static class Eyes
             }
             var ls = transform.parent ? transform.parent.lossyScale : Vector3.one;
             // Dividing out the parent's world scale keeps the quad exactly size wide in the world.
-            // The 0.001 floor keeps a zero scale from dividing by zero.
-            transform.localScale = new Vector3(size / Mathf.Max(0.001f, ls.x),
-                                               size / Mathf.Max(0.001f, ls.y),
-                                               size / Mathf.Max(0.001f, ls.z));
+            // The sign goes with it, so a mirrored bone's overlay isn't mirrored too. The 0.001
+            // floor keeps a zero scale from dividing by zero.
+            transform.localScale = new Vector3(size / (Mathf.Sign(ls.x) * Mathf.Max(0.001f, Mathf.Abs(ls.x))),
+                                               size / (Mathf.Sign(ls.y) * Mathf.Max(0.001f, Mathf.Abs(ls.y))),
+                                               size / (Mathf.Sign(ls.z) * Mathf.Max(0.001f, Mathf.Abs(ls.z))));
             // Using the camera's up keeps the diamond from rolling as the model turns.
             if (cam) transform.rotation = Quaternion.LookRotation(transform.position - cam.transform.position, cam.transform.up);
         }

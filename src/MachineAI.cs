@@ -65,8 +65,12 @@ public class MachineAI : MonoBehaviour
         // enabled.
         if (view)
             view.RefreshRpcMonoBehaviourCache();
-        // The object is reused between spawns, so the visible state is reset on each enable.
+        // The object is reused between spawns, so the visible state, and a meal that a despawn
+        // cut short, are reset on each enable.
         state = State.Idle;
+        Unpin();
+        meal = null;
+        mealEnemy = null;
         lidTarget = 0f;
         open = false;
         nearSince.Clear();
@@ -80,6 +84,8 @@ public class MachineAI : MonoBehaviour
     public void OnSpawn()
     {
         lastBusy = Time.time;
+        // It may come back elsewhere, so its rooms are found again.
+        rooms = null;
         fed = false;
         leaving = false;
         if (SemiFunc.IsMasterClientOrSingleplayer())
@@ -365,12 +371,12 @@ public class MachineAI : MonoBehaviour
         return reach * 1.15f;
     }
 
-    // The room volumes it sits in, found once and cached. An empty result caches too.
+    // The room volumes it sits in, found once a spawn and cached. An empty result caches too.
     Collider[] MyRooms(Vector3 feet)
     {
-        // The rooms are found once, with a 0.3 m sphere half a metre above the feet, on all
-        // layers, triggers included. The first result, even an empty one, is kept for as long as
-        // this component lives.
+        // The rooms are found once a spawn, with a 0.3 m sphere half a metre above the feet, on all
+        // layers, triggers included. The first result, even an empty one, is kept until the next
+        // spawn.
         if (rooms == null)
         {
             var found = new List<Collider>();

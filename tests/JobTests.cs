@@ -161,14 +161,17 @@ public class JobTests
         var duck = Content.Spawn("Enemy - Duck", new Vector3(5f, 0f, 2f)).Enemy;
         var floater = Content.Spawn("Enemy - Floater", new Vector3(-2f, 0f, 0f)).Enemy;
         var other = Content.Spawn("Enemy - Floater", new Vector3(-3.5f, 0f, 2f)).Enemy;
+        var eyes = duck.EnemyParent.GetComponentsInChildren<Transform>().Where(t => t.name.StartsWith("Eye ")).ToArray();
+        // One side mirrored, as rigs have it: its diamond is as big as the other's.
+        eyes[1].localScale = new Vector3(-0.1f, 0.1f, 0.1f);
         Engine.Run(1.2f);
-        var eye = duck.EnemyParent.GetComponentsInChildren<Transform>().First(t => t.name == "Eye L");
-        Assert.Equal("Singing Machine Eye", eye.GetChild(0).name);
+        Assert.Equal("Singing Machine Eye", eyes[0].GetChild(0).name);
         var glow = floater.CenterTransform.GetChild(0);
         Assert.Equal("Singing Machine Glow", glow.name);
         Assert.NotNull(glow.GetComponent<Light>());
         Assert.True(Host.Until(() => m.Busy, 3f));
         Engine.Step();
+        Assert.True(Vector3.Distance(eyes[0].GetChild(0).lossyScale, eyes[1].GetChild(0).lossyScale) < 0.001f);
         Assert.Contains(Host.Log, l => l.Contains("(meal: Floater)"));
         Assert.True(floater.Rigidbody.rb.isKinematic);
         Assert.True(Vector3.Distance(floater.Rigidbody.rb.position, m.Inside) < 0.1f);
@@ -198,10 +201,15 @@ public class JobTests
         Assert.True(Host.Until(() => !m.Busy, 8f));
         Assert.True(Host.Until(() => !parent.Spawned, 6f));
         Assert.Contains(Host.Log, l => l.Contains("moves on (fed)"));
+        // It comes back elsewhere, and the room it left is no longer its own.
+        parent.transform.position = new Vector3(-20f, 0f, 0f);
         Assert.True(Host.Until(() => parent.Spawned, 95f));
         Engine.Step();
         Assert.False(m.Busy);
         Assert.Equal(0f, Host.Lid(m));
+        var inRoom = Content.Player("In the room", new Vector3(-5.5f, 0f, 5.5f), false);
+        Engine.Run(2.5f);
+        Assert.False(Charm.Is(inRoom));
     }
 
     [Fact]
