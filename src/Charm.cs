@@ -42,7 +42,7 @@ internal static class Charm
         return new List<KeyValuePair<PlayerAvatar, Info>>(charmed);
     }
 
-    internal static bool Is(PlayerAvatar p) => (bool)p && charmed.ContainsKey(p);  // persists (for the ghost's eyes)
+    internal static bool Is(PlayerAvatar p) => p && charmed.ContainsKey(p);  // persists (for the ghost's eyes)
 
     internal static bool Carried(PlayerAvatar p)
     {
@@ -53,7 +53,7 @@ internal static class Charm
 
     // The machine a charmed player belongs to (null otherwise), so nothing it grabs is harmed.
     internal static MachineAI MachineOf(PlayerAvatar p) =>
-        (bool)p && charmed.TryGetValue(p, out var i) ? i.machine : null;
+        p && charmed.TryGetValue(p, out var i) ? i.machine : null;
 
     internal static bool AnyCarrier()
     {
@@ -101,7 +101,7 @@ internal static class Charm
 
     internal static void Clear(PlayerAvatar p)
     {
-        if (!(bool)p) return;
+        if (!p) return;
         if (charmed.Remove(p)) Eyes.Player(p, false);
         if (p.isLocal)
         {
@@ -136,10 +136,10 @@ internal static class Charm
 
     internal static void PickUp(PlayerAvatar carrier, PlayerAvatar victim)
     {
-        if (!(bool)carrier || !charmed.TryGetValue(carrier, out var i)) return;
+        if (!carrier || !charmed.TryGetValue(carrier, out var i)) return;
         i.carrying = true;
         i.other = victim;
-        if ((bool)victim && victim.isLocal)
+        if (victim && victim.isLocal)
         {
             progress = 0f;
             run = new int[0];
@@ -150,10 +150,10 @@ internal static class Charm
 
     internal static void Drop(PlayerAvatar carrier)
     {
-        if (!(bool)carrier || !charmed.TryGetValue(carrier, out var i)) return;
+        if (!carrier || !charmed.TryGetValue(carrier, out var i)) return;
         var victim = i.other;
         i.carrying = false;
-        if ((bool)victim && victim.isLocal)
+        if (victim && victim.isLocal)
         {
             progress = 0f;
             run = new int[0];
@@ -193,7 +193,7 @@ internal static class Charm
 
         var me = PlayerAvatar.instance;
         var pc = PlayerController.instance;
-        if (!(bool)me || !(bool)pc || me.deadSet || me.isDisabled)
+        if (!me || !pc || me.deadSet || me.isDisabled)
         {
             Solid();
             // A dead or missing local player can't stay swallowed, so no later frame keeps pinning
@@ -202,14 +202,14 @@ internal static class Charm
             return;
         }
 
-        if (swallowing == me && (bool)swallowMachine)
+        if (swallowing == me && swallowMachine)
         {
             // Whatever the blow did, put them back, in one piece, where the machine is.
             var m = swallowMachine;
             var at = m.Inside;
             Stun(me);
             var rb = me.tumble ? me.tumble.rb : null;
-            if ((bool)rb && me.isTumbling)
+            if (rb && me.isTumbling)
             {
                 // Ghost is recorded only when collisions were turned off here, so Solid never
                 // re-enables a body that arrived already non-colliding.
@@ -225,13 +225,13 @@ internal static class Charm
         foreach (var kv in charmed)
         {
             var info = kv.Value;
-            if (info.other != me || !info.carrying || !(bool)kv.Key) continue;
+            if (info.other != me || !info.carrying || !kv.Key) continue;
             var carrier = kv.Key.transform;
 
             Stun(me);   // ragdolled, carried along
 
             var rb = me.tumble ? me.tumble.rb : null;
-            if ((bool)rb && me.isTumbling)
+            if (rb && me.isTumbling)
             {
                 if (rb.detectCollisions) { rb.detectCollisions = false; ghost = rb; }   // pass through walls
                 // Keep them on the carrier's back, hanging in front.
@@ -252,7 +252,7 @@ internal static class Charm
         // hits.
         if (Time.time < thrownUntil) { Stun(me); return; }
 
-        if (!charmed.TryGetValue(me, out var mine) || !(bool)mine.machine)
+        if (!charmed.TryGetValue(me, out var mine) || !mine.machine)
         {
             // The health baseline is forgotten, so the next spell doesn't compare against stale
             // health.
@@ -319,9 +319,9 @@ internal static class Charm
     static void Stun(PlayerAvatar me)
     {
         var pc = PlayerController.instance;
-        if ((bool)pc) pc.InputDisable(0.2f);
+        if (pc) pc.InputDisable(0.2f);
         var tumble = me.tumble;
-        if (!(bool)tumble) return;
+        if (!tumble) return;
         if (!me.isTumbling) tumble.TumbleRequest(true, false);
         // The stun is refreshed at most every 0.4 s, always to 1 s, so it never stacks.
         if (Time.time >= stunNext)    // keep genuine knock-overs short
@@ -338,14 +338,14 @@ internal static class Charm
     internal static void Throw(PlayerAvatar carrier, PlayerAvatar victim, Vector3 mouth)
     {
         // The carrier lets go on every client, but only the victim's own client launches the body.
-        if ((bool)carrier && charmed.TryGetValue(carrier, out var i)) i.carrying = false;
-        if (!(bool)victim || !victim.isLocal) return;
+        if (carrier && charmed.TryGetValue(carrier, out var i)) i.carrying = false;
+        if (!victim || !victim.isLocal) return;
 
         Solid();
         thrownUntil = Time.time + 1.6f;
         Tell.Local("Into the machine!", 2f);
         var rb = victim.tumble ? victim.tumble.rb : null;
-        if (!(bool)rb) return;
+        if (!rb) return;
         // Aimed at its mouth, from wherever it is.
         const float t = 0.6f;
         // This is a ballistic launch that lands 0.3 m above the mouth after t = 0.6 s. The
@@ -363,13 +363,13 @@ internal static class Charm
     {
         pc.InputDisable(0.2f);
         pc.transform.position = at;
-        if ((bool)pc.rb)
+        if (pc.rb)
         {
             pc.rb.position = at;
             pc.rb.linearVelocity = Vector3.zero;
         }
         var avatar = pc.playerAvatarScript;
-        if ((bool)avatar && (bool)avatar.rb)
+        if (avatar && avatar.rb)
         {
             avatar.rb.position = at;
             avatar.transform.position = at;
@@ -422,7 +422,7 @@ internal static class Charm
         if (d.sqrMagnitude < 0.01f) return;
         pc.InputDisable(0.2f);          // keep the walking installed, not under their own control
         pc.MoveForce(d.normalized, speed, 0.15f);
-        if ((bool)CameraAim.Instance)
+        if (CameraAim.Instance)
             CameraAim.Instance.AimTargetSoftSet(waypoint + Vector3.up * 1.2f, 0.2f, 2f, 2f, pc.gameObject, 50);
     }
 
@@ -437,7 +437,7 @@ internal static class Charm
     static int DirNow()
     {
         var input = InputManager.instance;
-        if (!(bool)input) return -1;
+        if (!input) return -1;
         float x = input.GetMovementX(true), y = input.GetMovementY(true);
         // Stick input below 0.6 is neutral. When both axes are equal, the vertical one wins.
         if (Mathf.Max(Mathf.Abs(x), Mathf.Abs(y)) < 0.6f) return -1;

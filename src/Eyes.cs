@@ -17,7 +17,7 @@ internal static class Eyes
     // Players: their own eyes, which everyone sees.
     internal static void Player(PlayerAvatar p, bool show)
     {
-        if (!(bool)p) return;
+        if (!p) return;
         if (!show) { Remove(p); return; }
         // A second show is a no-op while the overlays exist.
         if (on.ContainsKey(p)) return;
@@ -34,12 +34,12 @@ internal static class Eyes
     }
 
     // Whether an enemy already has its eyes drawn over (so the ghost won't add a halo on top).
-    internal static bool HasEnemy(Enemy e) => (bool)e && on.ContainsKey(e);
+    internal static bool HasEnemy(Enemy e) => e && on.ContainsKey(e);
 
     // The machine: a diamond at each part of its model named as an eye; without any, a glow.
     internal static void Enemy(Enemy e, bool show)
     {
-        if (!(bool)e) return;
+        if (!e) return;
         if (!show) { Remove(e); return; }
         if (on.ContainsKey(e)) return;
 
