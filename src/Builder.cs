@@ -174,11 +174,11 @@ namespace SingingMachine
 
             var box = new GameObject("Singing Machine Body") { layer = layer, tag = "Phys Grab Object" };
             box.transform.SetParent(body, false);
-            var col3 = box.AddComponent<BoxCollider>();
+            var collider = box.AddComponent<BoxCollider>();
             // The box is 2 wide, Height tall and 0.85 deep, and spans from 0.635 below the body to
             // 0.635 above it.
-            col3.size = new Vector3(2f, Height, 0.85f);
-            col3.center = new Vector3(-0.1f, 0f, 0f);
+            collider.size = new Vector3(2f, Height, 0.85f);
+            collider.center = new Vector3(-0.1f, 0f, 0f);
             box.AddComponent<PhysGrabObjectCollider>();
 
             erb.gravity = true;
@@ -192,15 +192,15 @@ namespace SingingMachine
                 erb.followTarget.position = enemyRoot.position + Vector3.up * (Height * 0.5f + 0.05f);
 
             // Physics never rotates the body, so it stays upright; it is heavy and strongly damped.
-            var body3d = body.GetComponent<Rigidbody>();
-            if (body3d)
+            var rb = body.GetComponent<Rigidbody>();
+            if (rb)
             {
-                body3d.constraints = RigidbodyConstraints.FreezeRotationX | RigidbodyConstraints.FreezeRotationZ | RigidbodyConstraints.FreezeRotationY;
-                body3d.linearDamping = 6f;
+                rb.constraints = RigidbodyConstraints.FreezeRotationX | RigidbodyConstraints.FreezeRotationZ | RigidbodyConstraints.FreezeRotationY;
+                rb.linearDamping = 6f;
                 // The mass is never below 40, even if the Robe's body was lighter.
-                body3d.mass = Mathf.Max(body3d.mass, 40f);
+                rb.mass = Mathf.Max(rb.mass, 40f);
                 // Kept on the centre line so the base turns on the spot rather than making the box swing about a corner.
-                body3d.centerOfMass = Vector3.zero;
+                rb.centerOfMass = Vector3.zero;
             }
         }
 

@@ -125,8 +125,8 @@ internal static class EffectMaterials
                 }
                 var c = m.GetColor(name);
                 // Alpha is kept: a tint of (0.8, 0.2, 0.1, 0.5) becomes (0.8, 0.8, 0.8, 0.5).
-                var fog = Mathf.Max(c.r, Mathf.Max(c.g, c.b));
-                m.SetColor(name, new Color(fog, fog, fog, c.a));
+                var grey = Mathf.Max(c.r, Mathf.Max(c.g, c.b));
+                m.SetColor(name, new Color(grey, grey, grey, c.a));
             }
             if (m.HasProperty("_TilingX"))
             {

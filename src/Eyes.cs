@@ -130,9 +130,9 @@ internal static class Eyes
         shape.enabled = false;          // sparks at the emitter, wherever it is
 
         // Swells and fades, like a breath.
-        var size4 = ps.sizeOverLifetime;
-        size4.enabled = true;
-        size4.size = new ParticleSystem.MinMaxCurve(1f,
+        var grow = ps.sizeOverLifetime;
+        grow.enabled = true;
+        grow.size = new ParticleSystem.MinMaxCurve(1f,
             new AnimationCurve(new Keyframe(0f, 0.3f), new Keyframe(0.5f, 0.8f), new Keyframe(1f, 1f)));
 
         var fade = ps.colorOverLifetime;

@@ -200,16 +200,16 @@ public class MachineAI : MonoBehaviour
         {
             // The lid is open while any enemy is charmed or any charm record belongs to this
             // machine. The RPC goes out only when that changes.
-            bool heldEnemy = enemyCharmed;
+            bool holding = enemyCharmed;
             foreach (var (_, info) in Charm.All())
             {
                 if (info.machine == this)
-                    heldEnemy = true;
+                    holding = true;
             }
 
-            if (heldEnemy != open)
+            if (holding != open)
             {
-                open = heldEnemy;
+                open = holding;
                 Send(open ? "SM_OpenRPC" : "SM_CloseRPC", RpcTarget.All);
             }
 
@@ -541,16 +541,16 @@ public class MachineAI : MonoBehaviour
             var pos = en.Rigidbody.rb.position;
             float dist = Flat(pos, feet);
             enemyHeard.TryGetValue(en, out float heard);
-            bool sees = Reaches(pos, feet, Plugin.SuckRange.Value);
+            bool inReach = Reaches(pos, feet, Plugin.SuckRange.Value);
             // Suck runs every 0.1 s, so heard grows by about one per second in reach and drains at
             // half that out of reach. It is capped at the charm threshold, so one miss drops a
             // charmed enemy back below it.
-            heard = sees ? heard + 0.1f : heard - 0.05f;
+            heard = inReach ? heard + 0.1f : heard - 0.05f;
             if (heard <= 0f)
                 enemyHeard.Remove(en);
             else
                 enemyHeard[en] = Mathf.Min(heard, Plugin.NearSeconds.Value * 0.5f);
-            if (!sees || heard < Plugin.NearSeconds.Value * 0.5f)
+            if (!inReach || heard < Plugin.NearSeconds.Value * 0.5f)
             {
                 // Eyes off once it stops charming, even before it eats anything.
                 if (Eyes.HasEnemy(en))
@@ -564,12 +564,12 @@ public class MachineAI : MonoBehaviour
             // While it eats, a charmed one waits a few metres out from the trough.
             if (wait)
             {
-                var out_ = pos - TroughWorld;
-                out_.y = 0f;
+                var away = pos - TroughWorld;
+                away.y = 0f;
                 // The wait spot is 3 m from the trough on the enemy's side. Within 0.1 m of the
                 // trough, no side can be told, so forward is used.
                 var waitAt = TroughWorld +
-                             (out_.sqrMagnitude > 0.01f ? out_.normalized : Vector3.forward) * 3f;
+                             (away.sqrMagnitude > 0.01f ? away.normalized : Vector3.forward) * 3f;
                 if (en.HasNavMeshAgent && en.NavMeshAgent)
                     Lure.Hold(en, waitAt);
                 else if (en.HasStateStunned && en.StateStunned)
@@ -584,8 +584,8 @@ public class MachineAI : MonoBehaviour
                 // The trough isn't on the navmesh, so test the enemy's own spot against it;
                 // the agent stops a step short against its stopping distance.
                 float spot = Vector3.Distance(pos, TroughWorld);
-                float me = Vector3.Distance(en.transform.position, TroughWorld);
-                if (spot < 2.5f && me < 3f)
+                float root = Vector3.Distance(en.transform.position, TroughWorld);
+                if (spot < 2.5f && root < 3f)
                 {
                     Plugin.Log.LogInfo($"Singing Machine: {en.name} reaches it ({spot:F1} m from the trough); eaten.");
                     Lure.Release(en);
