@@ -209,9 +209,8 @@ namespace SingingMachine
             int layer = body.gameObject.layer;
             var root = new GameObject("Singing Machine Model") { layer = layer };
             root.transform.SetParent(body, false);
-            // The offset -0.635 is -Height / 2, which puts the model's origin at the bottom of the
-            // box.
-            root.transform.localPosition = new Vector3(0f, -0.635f, 0f);
+            // Half the height down puts the model's origin at the bottom of the box.
+            root.transform.localPosition = new Vector3(0f, -Height * 0.5f, 0f);
 
             var baseObj = new GameObject("Base") { layer = layer };
             baseObj.transform.SetParent(root.transform, false);

@@ -205,8 +205,7 @@ internal static class Charm
         if (swallowing == me && swallowMachine)
         {
             // Whatever the blow did, put them back, in one piece, where the machine is.
-            var m = swallowMachine;
-            var at = m.Inside;
+            var at = swallowMachine.Inside;
             Stun(me);
             var rb = me.tumble ? me.tumble.rb : null;
             if (rb && me.isTumbling)

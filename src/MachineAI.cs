@@ -807,8 +807,7 @@ public class MachineAI : MonoBehaviour
         {
             if (Vector3.Distance(at, TroughWorld) < 1.2f)
                 return true;
-            var bowl = body;
-            foreach (var c in bowl)
+            foreach (var c in body)
             {
                 if (c && Vector3.Distance(c.ClosestPoint(at), at) < 0.45f)
                     return true;
@@ -887,7 +886,7 @@ public class MachineAI : MonoBehaviour
             pinned = e;
             pinnedRb = er.rb;
             pinnedKinematic = er.rb.isKinematic;
-            var host = (enemy && enemy.EnemyParent ? enemy.EnemyParent.transform : transform);
+            var host = enemy && enemy.EnemyParent ? enemy.EnemyParent.transform : transform;
             // Every pair of colliders made to ignore each other is recorded so Unpin can undo
             // exactly those.
             var ours = host.GetComponentsInChildren<Collider>(true);
@@ -980,13 +979,13 @@ public class MachineAI : MonoBehaviour
     public void SM_StateRPC(int s)
     {
         var next = (State)s;
-        bool sing = false, grinding = next == State.Grinding;
+        bool grinding = next == State.Grinding;
         // The song loop plays only while grinding, and its range follows Hearing.
-        Loop(ref song, "machine_song", sing || grinding, 0.3f, Hearing());
+        Loop(ref song, "machine_song", grinding, 0.3f, Hearing());
 
         shake = grinding ? 1f : 0f;
         if (glow)
-            glow.enabled = grinding || sing;
+            glow.enabled = grinding;
         state = next;
     }
 
